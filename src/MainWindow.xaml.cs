@@ -28,15 +28,22 @@ namespace AutosavePaint
         {
             InitializeComponent();
             statusBarItem.Content = "Ready";
-            // The backup folder sits beside the executable, so the process needs write access to
-            // the install directory.
+            // The backup folder sits beside the executable, so autosave needs write access to
+            // the install directory; without it the program still starts and each autosave
+            // reports its failure in the status bar.
             _backupFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + BACKUP_DIRECTORY;
             _backupFile = _backupFilePath + @"\" + BACKUP_FILE_NAME;
 
-            if (!Directory.Exists(_backupFilePath))
+            try
             {
-                Directory.CreateDirectory(_backupFilePath);
-                MakeDirectoryHidden(_backupFilePath);
+                if (!Directory.Exists(_backupFilePath))
+                {
+                    Directory.CreateDirectory(_backupFilePath);
+                    MakeDirectoryHidden(_backupFilePath);
+                }
+            }
+            catch (Exception)
+            {
             }
         }
 
@@ -107,7 +114,17 @@ namespace AutosavePaint
             sfd.Filter = "Ink Serialized Format (*.isf)|*.isf";
 
             if (sfd.ShowDialog() == true)
-                Save(sfd.FileName);
+            {
+                // Save rethrows for the autosave worker; here the failure goes to the status bar.
+                try
+                {
+                    Save(sfd.FileName);
+                }
+                catch (Exception)
+                {
+                    statusBarItem.Content = "An error occured while saving the design";
+                }
+            }
         }
 
         private bool Save(string fileName)
@@ -201,6 +218,14 @@ namespace AutosavePaint
                 _dispatcherTimer.Stop();
                 _dispatcherTimer = null;
             }
+            // An autosave still running would write the backup again after it is deleted, so the
+            // window closes once that save has completed.
+            if (_backgroundWorker != null && _backgroundWorker.IsBusy)
+            {
+                e.Cancel = true;
+                _backgroundWorker.RunWorkerCompleted += (bw, args) => Close();
+                return;
+            }
             // A backup that still exists at the next start is taken as a sign the last run ended
             // abnormally; removing it here keeps a normal exit from triggering the restore prompt.
             DeleteBackupFile();
@@ -210,11 +235,18 @@ namespace AutosavePaint
         {
             statusBarItem.Content = "Saving";
             // The folder can be deleted while the app runs, so it is recreated before each
-            // autosave, not only in the constructor.
-            if (!Directory.Exists(_backupFilePath))
+            // autosave, not only in the constructor. If it cannot be made, the save below fails
+            // and reports the error.
+            try
             {
-                Directory.CreateDirectory(_backupFilePath);
-                MakeDirectoryHidden(_backupFilePath);
+                if (!Directory.Exists(_backupFilePath))
+                {
+                    Directory.CreateDirectory(_backupFilePath);
+                    MakeDirectoryHidden(_backupFilePath);
+                }
+            }
+            catch (Exception)
+            {
             }
             // The old backup is removed first so a write failure never leaves a stale backup
             // alongside the current drawing.
