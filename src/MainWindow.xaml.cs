@@ -14,7 +14,7 @@ namespace AutosavePaint
     /// </summary>
     public partial class MainWindow : Window
     {
-        readonly string _backupFilePath;
+        readonly string _backupDirectoryPath;
         string _backupFile;
 
         private const string BACKUP_DIRECTORY = "Autosave";
@@ -31,15 +31,15 @@ namespace AutosavePaint
             // The backup folder sits beside the executable, so autosave needs write access to
             // the install directory; without it the program still starts and each autosave
             // reports its failure in the status bar.
-            _backupFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + BACKUP_DIRECTORY;
-            _backupFile = _backupFilePath + @"\" + BACKUP_FILE_NAME;
+            _backupDirectoryPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + BACKUP_DIRECTORY;
+            _backupFile = _backupDirectoryPath + @"\" + BACKUP_FILE_NAME;
 
             try
             {
-                if (!Directory.Exists(_backupFilePath))
+                if (!Directory.Exists(_backupDirectoryPath))
                 {
-                    Directory.CreateDirectory(_backupFilePath);
-                    MakeDirectoryHidden(_backupFilePath);
+                    Directory.CreateDirectory(_backupDirectoryPath);
+                    MakeDirectoryHidden(_backupDirectoryPath);
                 }
             }
             catch (Exception)
@@ -239,10 +239,10 @@ namespace AutosavePaint
             // and reports the error.
             try
             {
-                if (!Directory.Exists(_backupFilePath))
+                if (!Directory.Exists(_backupDirectoryPath))
                 {
-                    Directory.CreateDirectory(_backupFilePath);
-                    MakeDirectoryHidden(_backupFilePath);
+                    Directory.CreateDirectory(_backupDirectoryPath);
+                    MakeDirectoryHidden(_backupDirectoryPath);
                 }
             }
             catch (Exception)
